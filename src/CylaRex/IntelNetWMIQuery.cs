@@ -198,7 +198,7 @@ namespace Intel.PowerShell.Network
             }
             return where.ToString();
         }
-        public string WQLWhereFormat(string[] WhereProp, string[] WhereValue, string[] WhereOp, string[] WhereCombOp)
+        public string WQLWhereFormat(string[] WhereProp, string[] WhereValue, string[] WhereOp, string[] WhereCombOp = null)
         {
             StringBuilder where = new StringBuilder();
             for (int i = 0; i < WhereProp.Length; i++)

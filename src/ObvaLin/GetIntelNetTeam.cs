@@ -3,14 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
 
-using Intel.Network.Teaming;
 // add required for using Intel.Windows namespace
-using Intel.Windows;
 // add required for using Microsoft.ANS namespace
-using Microsoft.ANS.WmiProxy;
 using Microsoft.Management.Infrastructure;
-using Microsoft.ANS.Domain;
-using Driver.WMI;
 using Intel.PowerShell.Network;
 
 namespace Intel.PowerShell.Network.Team

@@ -2,12 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
-using Intel.Network.Teaming;
-using Intel.Windows;
-using Microsoft.ANS.WmiProxy;
 using Microsoft.Management.Infrastructure;
-using Microsoft.ANS.Domain;
-using Driver.WMI;
 using Intel.PowerShell.Network;
 
 namespace Intel.PowerShell.Network.Team

@@ -1,8 +1,3 @@
-using Intel.Network.Teaming;
-using Intel.Windows;
-using LANAutomation;
-using Microsoft.ANS.Domain;
-using Microsoft.ANS.WmiProxy;
 using Microsoft.Management.Infrastructure;
 using System;
 using System.Collections.Generic;

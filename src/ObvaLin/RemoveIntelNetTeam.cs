@@ -4,15 +4,9 @@ using System.Linq;
 using System.Management.Automation;
 using System.Management;
 
-using Intel.Network.Teaming;
-using LANAutomation;
 // add required for using Intel.Windows namespace
-using Intel.Windows;
 // add required for using Microsoft.ANS namespace
-using Microsoft.ANS.WmiProxy;
 using Microsoft.Management.Infrastructure;
-using Microsoft.ANS.Domain;
-using Driver.WMI;
 using Intel.PowerShell.Network;
 
 namespace Intel.PowerShell.Network.Team

@@ -3,17 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
-using LANDialogMonikers;
 
 
-using Intel.Network.VLAN;
 // add required for using Intel.Windows namespace
-using Intel.Windows;
 // add required for using Microsoft.ANS namespace
-using Microsoft.ANS.WmiProxy;
 using Microsoft.Management.Infrastructure;
-using Microsoft.ANS.Domain;
-using Driver.WMI;
 using Intel.PowerShell.Network;
 
 namespace Intel.PowerShell.Network.VLAN

@@ -129,11 +129,11 @@ namespace Intel.PowerShell.Network.Adapter
 
                     if (szInput_RegistryKeyword != null)
                     {
-                        szWMIQuery = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "RegistryKeyword", "ExposeLevel" }, new string[] { adapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_RegistryKeyword, ((int)ExposeLevel.Expert).ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                        szWMIQuery = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "RegistryKeyword", "ExposeLevel" }, new string[] { adapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                     }
                     else
                     {
-                        szWMIQuery = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "DisplayName", "ExposeLevel" }, new string[] { adapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_DisplayName, ((int)ExposeLevel.Expert).ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                        szWMIQuery = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "DisplayName", "ExposeLevel" }, new string[] { adapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_DisplayName, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                     }
 
                     CimInstance rInstance = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", szWMIQuery, -1));
@@ -236,7 +236,7 @@ namespace Intel.PowerShell.Network.Adapter
                     }
                     else
                     {
-                        if (setting.CimInstanceProperties["DetailId"].Value.ToString().Equals(((int)SettingDetailId.Dependency).ToString()))
+                        if (setting.CimInstanceProperties["DetailId"].Value.ToString().Equals(Constants.DMIX_DETAILID_NO_DEFAULT.ToString()))
                         {
                             WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.GenericQuailifiedErrorID)), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, szCurrentSetting));
                         }
@@ -417,7 +417,7 @@ namespace Intel.PowerShell.Network.Adapter
             {
                 String szWMIQuery = null;
                 szWMIQuery = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "ExposeLevel" },
-                                                                new string[] { adapter.CimInstanceProperties["DeviceID"].Value.ToString(), ((int)ExposeLevel.Expert).ToString() },
+                                                                new string[] { adapter.CimInstanceProperties["DeviceID"].Value.ToString(), Constants.HIDDEN_SETTING.ToString() },
                                                                 new string[] { "=", "!=" },
                                                                 new string[] { "AND" });
                 szInput_ProfileName = szInput_ProfileName.Replace("+", string.Empty);
@@ -538,7 +538,7 @@ namespace Intel.PowerShell.Network.Adapter
                 throw new Exception(String.Format(OutputMessages.InvalidParamter, "Seconds", "integer"));
             }
 
-            if (!CommonCode.IsCapabilityPresent(ciAdapter, (int)CapabilityType.IdentifyDevice))
+            if (!CommonCode.IsCapabilityPresent(ciAdapter, Constants.SUPPORTS_IDENTIFY_ADAPTER))
             {
                 throw new Exception(OutputMessages.UnsupportedTest);
             }

@@ -1,14 +1,11 @@
 using System.Diagnostics.CodeAnalysis;
-using System.DirectoryServices;
 using System.Management;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
-using System.Management.Instrumentation;
 using System.Resources;
 using System.Security.Principal;
 using Microsoft.Win32;
 using Microsoft.PowerShell;
-using NdisWmiLib;
 using Microsoft.Management.Infrastructure;
 
 namespace Intel.PowerShell.Network

@@ -114,15 +114,15 @@ namespace Intel.PowerShell.Network.DCB {
 
             if (szInput_Name != null) {
                 foreach (CimInstance moAdapter in moAdapterArray) {
-                    if (!CommonCode.IsCapabilityPresent(moAdapter, TeamingParser.CapFlags.fBasic_FCoE)) {
+                    if (!CommonCode.IsCapabilityPresent(moAdapter, Constants.SUPPORTS_FCOE)) {
                         WriteError(new ErrorRecord(new System.Exception(OutputMessages.FCoERequired), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, moAdapter));
                         continue;
                     }
                     string szWQLString;
                     if (szInput_RegistryKeyword != null) {
-                        szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "RegistryKeyword", "ExposeLevel" }, new string[] { ((System.String)moAdapter.CimInstanceProperties["DeviceID"].Value).ToString(), szInput_RegistryKeyword, ((int)SettingParser.ExposeLevel.eAdministratorUnhidden).ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                        szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "RegistryKeyword", "ExposeLevel" }, new string[] { ((System.String)moAdapter.CimInstanceProperties["DeviceID"].Value).ToString(), szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                     } else {
-                        szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "DisplayName", "ExposeLevel" }, new string[] { ((System.String)moAdapter.CimInstanceProperties["DeviceID"].Value).ToString(), szInput_DisplayName, ((int)SettingParser.ExposeLevel.eAdministratorUnhidden).ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                        szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "DisplayName", "ExposeLevel" }, new string[] { ((System.String)moAdapter.CimInstanceProperties["DeviceID"].Value).ToString(), szInput_DisplayName, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                     }
                     CimInstance SettingObj = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_FCoESetting", szWQLString));
                     if (SettingObj != null) {
