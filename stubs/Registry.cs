@@ -31,7 +31,6 @@ namespace Microsoft.Win32
             dmix.SetValue("InstalledDMIX_FCOE", "1");
 
             RegistryKey scsi = LocalMachine.Create(@"SYSTEM\CurrentControlSet\Control\Class\{4D36E97B-E325-11CE-BFC1-08002BE10318}");
-            scsi.SetValue("Class", "SCSIAdapter");
             RegistryKey spaces = scsi.Create("0000");
             spaces.SetValue("DriverDesc", "Microsoft Storage Spaces Controller");
             spaces.SetValue("MatchingDeviceId", @"root\spaceport");
