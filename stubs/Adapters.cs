@@ -65,7 +65,7 @@ namespace ObvaLin.Stubs
             Adapter("{5F03C9D2-1E47-4B8C-A6F1-3E9B0D350001}", "Intel(R) Ethernet Server Adapter I350-T2", 0, 0, 1, true, 41);
             Adapter("{5F03C9D2-1E47-4B8C-A6F1-3E9B0D350002}", "Intel(R) Ethernet Server Adapter I350-T2 #2", 1, 0, 0, true, 41);
             Adapter("{9C6A2E54-8B13-4D07-B2E8-71F4C0520001}", "Intel(R) Ethernet Server Adapter X520-2", 0, 0, 0, false, 41)["AdapterStatus"] = HW_MISSING;
-            SettingsOf("{5F03C9D2-1E47-4B8C-A6F1-3E9B0D350002}").First(s => s.Text("Caption") == "LowPowerState")["CurrentValue"] = "1";
+            Store(SettingsOf("{5F03C9D2-1E47-4B8C-A6F1-3E9B0D350002}").First(s => s.Text("Caption") == "LowPowerState"), new[] { "1" });
 
             On("IANet_AdapterSetting", "ValidateSettingModification", c => Validate(c, c.Target, c["CurrentValues"] ?? c["CurrentValue"], null));
             On("IANet_AdapterSetting", "ValidateSettingModificationEx", c => Validate(c, c.Target, null, c["DisplayValue"]));
