@@ -3,8 +3,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
+using System.Management.Automation;
 using Microsoft.Management.Infrastructure.Options;
 using ObvaLin.Stubs;
 
@@ -424,6 +426,56 @@ namespace Microsoft.Management.Infrastructure.Options
         public void SetCustomOption(string optionName, object optionValue, bool mustComply)
         {
             CustomOptions[optionName] = optionValue;
+        }
+    }
+}
+
+namespace ObvaLin.Stubs
+{
+    using Microsoft.Management.Infrastructure;
+
+    // Shows PowerShell a stand-in CimInstance by its CIM properties, read-only,
+    // as PowerShell's own adapter does for Microsoft's type.
+    public sealed class CimInstanceAdapter : PSPropertyAdapter
+    {
+        public override Collection<PSAdaptedProperty> GetProperties(object baseObject)
+        {
+            var properties = new Collection<PSAdaptedProperty>();
+            foreach (CimProperty property in ((CimInstance)baseObject).CimInstanceProperties)
+                properties.Add(new PSAdaptedProperty(property.Name, property));
+            return properties;
+        }
+
+        public override PSAdaptedProperty GetProperty(object baseObject, string propertyName)
+        {
+            CimProperty property = ((CimInstance)baseObject).CimInstanceProperties[propertyName];
+            return property == null ? null : new PSAdaptedProperty(property.Name, property);
+        }
+
+        public override bool IsGettable(PSAdaptedProperty adaptedProperty)
+        {
+            return true;
+        }
+
+        public override bool IsSettable(PSAdaptedProperty adaptedProperty)
+        {
+            return false;
+        }
+
+        public override object GetPropertyValue(PSAdaptedProperty adaptedProperty)
+        {
+            return ((CimProperty)adaptedProperty.Tag).Value;
+        }
+
+        public override void SetPropertyValue(PSAdaptedProperty adaptedProperty, object value)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override string GetPropertyTypeName(PSAdaptedProperty adaptedProperty)
+        {
+            object value = ((CimProperty)adaptedProperty.Tag).Value;
+            return (value == null ? typeof(object) : value.GetType()).FullName;
         }
     }
 }
