@@ -11,6 +11,12 @@ namespace Microsoft.Win32
     {
         public static readonly RegistryKey LocalMachine = new RegistryKey("HKEY_LOCAL_MACHINE", true);
 
+        // Holds the seed from the first read, even before the machine is first used.
+        static Registry()
+        {
+            Seed();
+        }
+
         public static object GetValue(string keyName, string valueName, object defaultValue)
         {
             string[] parts = keyName.Split(new[] { '\\' }, 2);

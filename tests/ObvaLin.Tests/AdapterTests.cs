@@ -1,3 +1,4 @@
+extern alias Stubs;
 using System.Threading;
 using ObvaLin.Stubs;
 using Xunit;
@@ -102,6 +103,13 @@ namespace ObvaLin.Tests
 
             Assert.Equal(new[] { "184230", "368460" }, Run("Get-IntelNetAdapterStatus -Status FCoE -Name '*X710*' | Value RxFrames"));
             Run($"Get-IntelNetAdapterStatus -Status FCoE -Name '{I350}'");
+            Assert.Equal(new[] { "Fibre Channel over Ethernet (FCoE) is not installed or not supported by this adapter." }, Errors);
+
+            // Without Intel's install key, neither DCB nor FCoE counts as installed.
+            Stubs::Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Intel").Clear();
+            Run($"Get-IntelNetAdapterStatus -Status DCB -Name '{X710}'");
+            Assert.Equal(new[] { "Data Center Bridging (DCB) is not installed or not supported by this adapter." }, Errors);
+            Run($"Get-IntelNetAdapterStatus -Status FCoE -Name '{X710}'");
             Assert.Equal(new[] { "Fibre Channel over Ethernet (FCoE) is not installed or not supported by this adapter." }, Errors);
         }
 

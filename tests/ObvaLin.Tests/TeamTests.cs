@@ -1,3 +1,4 @@
+extern alias Stubs;
 using Xunit;
 
 namespace ObvaLin.Tests
@@ -16,6 +17,11 @@ namespace ObvaLin.Tests
             Assert.Equal(new[] { "Team1" }, Run($"Get-IntelNetTeam -MemberOfTheTeam (Get-IntelNetAdapter -Name '{I350}') | Value TeamName"));
             Assert.Empty(Run($"Get-IntelNetTeam -MemberOfTheTeam (Get-IntelNetAdapter -Name '{X710_2}')"));
             Assert.Empty(Errors);
+
+            // Without Intel's install key, ANS does not count as installed.
+            Stubs::Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Intel").Clear();
+            Assert.Empty(Run("Get-IntelNetTeam"));
+            Assert.Equal(new[] { "Intel(R) Advanced Network Services (ANS) is not installed; teams and VLANs need it." }, Errors);
         }
 
         [Fact]

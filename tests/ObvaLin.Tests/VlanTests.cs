@@ -61,6 +61,12 @@ namespace ObvaLin.Tests
             Assert.Equal(new[] { "16", "17" }, Run("Get-IntelNetVLAN | Value VLANNumber"));
             Run("Get-IntelNetVLAN -VLANID 16 | Remove-IntelNetVLAN");
             Assert.Equal(new[] { "17" }, Run("Get-IntelNetVLAN | Value VLANNumber"));
+
+            Run($"New-IntelNetTeam -TeamMemberNames '{X710}' -TeamMode AdapterFaultTolerance -TeamName Team1");
+            Run($"New-IntelNetTeam -TeamMemberNames '{X710_2}' -TeamMode AdapterFaultTolerance -TeamName Team2");
+            Assert.Equal(2, Run("Get-IntelNetTeam | Add-IntelNetVLAN -VLANID 17").Count);
+            Run("Get-IntelNetTeam | Remove-IntelNetVLAN -VLANID 17");
+            Assert.Equal(new[] { "17" }, Run("Get-IntelNetVLAN | Value VLANNumber"));
             Assert.Empty(Errors);
         }
     }

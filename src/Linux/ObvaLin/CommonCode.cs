@@ -188,7 +188,7 @@ namespace Intel.PowerShell.Network
             try
             {
                 object result = Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\Intel\\Network_Services\\DMIX", "InstalledDMIX_ANS", 0);
-                bFound = true;
+                bFound = result != null;
                 if (!result.ToString().Equals("1"))
                 {
 
@@ -213,7 +213,7 @@ namespace Intel.PowerShell.Network
             try
             {
                 Object result = Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\Intel\\Network_Services\\DMIX", "InstalledDMIX_DCB", 0);
-                bFound = true;
+                bFound = result != null;
 
                 if (!result.ToString().Equals("1"))
                 {					
@@ -236,7 +236,7 @@ namespace Intel.PowerShell.Network
             try
             {                
                 object result = Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\Intel\\Network_Services\\DMIX", "InstalledDMIX_FCOE", 0);
-                bFound = true;
+                bFound = result != null;
 
                 if (!result.ToString().Equals("1"))
                 {                    

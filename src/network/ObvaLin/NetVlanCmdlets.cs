@@ -518,7 +518,7 @@ namespace Intel.PowerShell.Network.VLAN
         /// <summary>
         /// <para type="description">Specifies the input object containing the team(s) on input. This allows for the cmdlet to be piped together into other cmdlets through Powershell</para>
         /// </summary>
-        [Parameter(Mandatory = true, ValueFromPipeline = false, ParameterSetName = "Parent")]
+        [Parameter(Mandatory = true, ValueFromPipeline = true, ParameterSetName = "Parent")]
         [ValidateNotNullOrEmpty()]
         public CimInstance[] Parent
         {
@@ -576,7 +576,7 @@ namespace Intel.PowerShell.Network.VLAN
             // If the cmdlet is NOT being used in the Vlan parameter set, use the built-in functionality in GetIntelVlan
             if (null != moInput_Parent || null != szInput_ParentName)
             {
-                RemoveVlanArray = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);
+                RemoveVlanArray.AddRange(IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs));
             }
             // If so, validate the objects on input and add directly to the removal list
             else
