@@ -82,7 +82,7 @@ namespace Intel.PowerShell.Network
             {
                 foreach (CimInstance iWarnMessage in (CimInstance[])WarningMessages)
                 {
-                    if (iWarnMessage.CimInstanceProperties["MessageAction"].Value.ToString().Equals(1.ToString()))
+                    if (iWarnMessage.CimInstanceProperties["MessageAction"].Value.ToString().Equals(Constants.DMIX_MESSAGE_STOP.ToString()))
                     {
                         warnMessage = iWarnMessage;
                         break;
@@ -101,16 +101,16 @@ namespace Intel.PowerShell.Network
                 foreach (CimInstance iWarnMessage in (CimInstance[])WarningMessages)
                 {
                     string code = iWarnMessage.CimInstanceProperties["ErrorCode"].Value.ToString();
-                    if (!(code.Equals(872415240.ToString())
-                        || (code.Equals(872415455.ToString()))
-                        || (code.Equals(872415454.ToString()))))
+                    if (!(code.Equals(Constants.DMIX_MESSAGE_REBOOT_GENERIC.ToString())
+                        || (code.Equals(Constants.DMIX_MESSAGE_REBOOT_SRIOV.ToString()))
+                        || (code.Equals(Constants.DMIX_MESSAGE_PREFERRED_NUMA_NODE_SETTING.ToString()))))
                         continue;
                     object val = iWarnMessage.CimInstanceProperties["MessageText"].Value;
                     if (val != null)
                     {
                         string messprop = val.ToString();
                         int idx = messprop.IndexOf("\n\n");
-                        if (code.Equals(872415454.ToString()))
+                        if (code.Equals(Constants.DMIX_MESSAGE_PREFERRED_NUMA_NODE_SETTING.ToString()))
                         {
                             idx = messprop.IndexOf("Do");
                         }
@@ -136,7 +136,7 @@ namespace Intel.PowerShell.Network
                 foreach (CimInstance iWarnMessage in (CimInstance[])WarningMessages)
                 {
                     string code = iWarnMessage.CimInstanceProperties["ErrorCode"].Value.ToString();
-                    if (code.Equals(872415409.ToString()))
+                    if (code.Equals(Constants.DMIX_MESSAGE_SETTING_UNCHANGED.ToString()))
                         bFound = true;
                 }
             }
@@ -294,7 +294,7 @@ namespace Intel.PowerShell.Network
                 foreach (string key in parentKey.GetSubKeyNames())
                 {                    
                     retKey = parentKey.OpenSubKey(key, bWritable);
-                    if (key.Equals("Parameters", StringComparison.OrdinalIgnoreCase))
+                    if (key.Equals(Constants.NCS2_MICROSOFT_ISCSI_PARAMETERS, StringComparison.OrdinalIgnoreCase))
                         return retKey;
                     retKey = GetIscsiInitiatorKey(retKey, bWritable);
                     if (retKey != null)
@@ -314,10 +314,10 @@ namespace Intel.PowerShell.Network
                 foreach (string key in parentKey.GetSubKeyNames())
                 {
                     retKey = parentKey.OpenSubKey(key);
-                    object result = retKey.GetValue("MatchingDeviceId");
+                    object result = retKey.GetValue(Constants.NCS2_MICROSOFT_ISCSI_DRIVER_DESC);
                     if (result != null)
                     {
-                        if (result.ToString().Equals("root\\iscsiprt", StringComparison.OrdinalIgnoreCase))
+                        if (result.ToString().Equals(Constants.NCS2_MICROSOFT_ISCSI_DRIVER_DESC_VALUE, StringComparison.OrdinalIgnoreCase))
                         {
                             return retKey;
                         }

@@ -319,7 +319,7 @@ namespace Intel.PowerShell.Network
             var adapters = new List<CimInstance>();
             foreach (var obj in initial)
             {
-                if (((uint)obj.CimInstanceProperties["AdapterStatus"].Value & 0x4) != 4)
+                if (((uint)obj.CimInstanceProperties["AdapterStatus"].Value & Constants.HW_MISSING) != Constants.HW_MISSING)
 
                     adapters.Add(obj);
             }

@@ -95,7 +95,7 @@ namespace Intel.PowerShell.Network.Adapter
                     whereFilter = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", 
                     "RegistryKeyword", "ExposeLevel" },
                     new string [] {adapter.CimInstanceProperties["DeviceID"].Value.ToString(),
-                    szInput_RegistryKeyword, "3"}, 
+                    szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString()}, 
                     new string[]{"=","=","!="},
                     new string []{"AND","AND"});
                 }
@@ -104,7 +104,7 @@ namespace Intel.PowerShell.Network.Adapter
                     whereFilter = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", 
                     "DisplayName", "ExposeLevel" },
                     new string [] {adapter.CimInstanceProperties["DeviceID"].Value.ToString(),
-                    szInput_DisplayName,"3"}, 
+                    szInput_DisplayName,Constants.HIDDEN_SETTING.ToString()}, 
                     new string[]{ "=",  "=", "!="},
                     new string []{"AND","AND"});
                 }
@@ -112,7 +112,7 @@ namespace Intel.PowerShell.Network.Adapter
                {
                     whereFilter = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "ExposeLevel" },
                     new string [] {adapter.CimInstanceProperties["DeviceID"].Value.ToString(),
-                    "3"}, 
+                    Constants.HIDDEN_SETTING.ToString()}, 
                     new string[]{"=","!="},
                     new string[] { "AND"});
                 }

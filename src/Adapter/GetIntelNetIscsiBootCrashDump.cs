@@ -32,15 +32,15 @@ namespace Intel.PowerShell.Network.Adapter
             
             try
             {
-                netKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4D36E97B-E325-11CE-BFC1-08002BE10318}", false);
+                netKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Constants.NCS2_MICROSOFT_SCISI_CONTROLLERS, false);
                 iscsiKey = CommonCode.GetIscsiInitiatorKey(netKey, false);
 
                 //The goal is to check if this "class" is the type of registry file where iscsi is installed
                 if (iscsiKey != null)
                 {
                     //if there is already a crash dump
-                    Object regValue = iscsiKey.GetValue("DumpMiniPort");
-                    if (regValue != null && regValue.ToString().Equals(@"iSCSDump.sys"))
+                    Object regValue = iscsiKey.GetValue(Constants.NCS2_MICROSOFT_ISCSI_CRASH_DUMP);
+                    if (regValue != null && regValue.ToString().Equals(Constants.NCS2_ISCSI_CRASH_DUMP_DRIVER))
                     {
                         enabled = true;
                     }

@@ -95,7 +95,7 @@ namespace Intel.PowerShell.Network.Adapter
                     method_params.Dispose();
                     method_params = new CimMethodParametersCollection();
                     method_params.Add(CimMethodParameter.Create("partitions", ciPartitions, CimType.InstanceArray, CimFlags.In)); //type is an array
-                    method_params.Add(CimMethodParameter.Create("SetValuesOnNoError", 2u, CimFlags.In));
+                    method_params.Add(CimMethodParameter.Create("SetValuesOnNoError", Constants.SET_IGNORE_WARNINGS, CimFlags.In));
 
                     ciMethodInvoke = IntelNetQueryObject.InvokeMethod(ciNetSrv, "ValidateAndSetBandwidthsForPort", method_params);
                     ciStopMessage = CommonCode.GetStopMessage(ciMethodInvoke);
@@ -153,9 +153,9 @@ namespace Intel.PowerShell.Network.Adapter
             //Append the generic Get-Help message if the user should look at the help for the cmdlet
             switch ((UInt32)ciStopMessage.CimInstanceProperties["ErrorCode"].Value)
             {
-                case 872415423:
-                case 872415427:
-                case 872415442:
+                case Constants.SETTINGS_SPEED_DUPLEX_NPAR_MAX_RULES:
+                case Constants.SETTINGS_NPAR_MAX_BW_ADJUSTED:
+                case Constants.SETTINGS_SPEED_DUPLEX_NPAR_MIN_RULES:
                     szRetVal = szRetVal + " " + OutputMessages.SeeGetBwHelp;
                     break;
                 default:

@@ -48,7 +48,7 @@ namespace Intel.PowerShell.Network.DCB
 
             foreach (CimInstance thisAdapter in AdapterList)
             {
-                if (!CommonCode.IsCapabilityPresent(thisAdapter, 66))
+                if (!CommonCode.IsCapabilityPresent(thisAdapter, Constants.SUPPORTS_FCOE))
                 {
                     WriteError(new ErrorRecord(new Exception(OutputMessages.FCoERequired),
                         OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, thisAdapter));
@@ -179,7 +179,7 @@ namespace Intel.PowerShell.Network.DCB
 
             foreach (CimInstance thisAdapter in AdapterList)
             {
-                if (!CommonCode.IsCapabilityPresent(thisAdapter, 66))
+                if (!CommonCode.IsCapabilityPresent(thisAdapter, Constants.SUPPORTS_FCOE))
                 {
                     if (szInput_Name != null || Input_Adapter != null)
                     {

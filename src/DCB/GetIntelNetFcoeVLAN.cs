@@ -68,7 +68,7 @@ namespace Intel.PowerShell.Network.DCB
             SetCommonVariablesAndCheckForConflicts();
             foreach (CimInstance Adapter in AdapterList)
             {
-                if (!CommonCode.IsCapabilityPresent(Adapter, 66))
+                if (!CommonCode.IsCapabilityPresent(Adapter, Constants.SUPPORTS_FCOE))
                 {
                     if (szInput_Name != null || Input_Adapter != null)
                     {

@@ -164,7 +164,7 @@ namespace Intel.PowerShell.Network.DCB {
                         Args.Add(CimMethodParameter.Create("CurrentValue", oInput_RegistryValue, valueType, CimFlags.In));
                         Args.Add(CimMethodParameter.Create("DisplayValue", oInput_DisplayValue, displayType, CimFlags.In));
 
-                        Args.Add(CimMethodParameter.Create("SetValuesOnNoError", (uint)2, CimFlags.In));
+                        Args.Add(CimMethodParameter.Create("SetValuesOnNoError", Constants.SET_IGNORE_WARNINGS, CimFlags.In));
 
                         ReturnObject = CommonCode.GetStopMessage(IntelNetQueryObject.InvokeMethod(theSetting, "ValidateAndSetSetting", Args));
                     } else {

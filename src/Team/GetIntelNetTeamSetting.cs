@@ -82,7 +82,7 @@ namespace Intel.PowerShell.Network.Team
 
                                                                           new String[] { Team.CimInstanceProperties["Name"].Value.ToString(),
                                                                                          szInput_RegistryKeyword,
-                                                                                         "3" },
+                                                                                         Constants.HIDDEN_SETTING.ToString() },
 
                                                                           new String[] { "=",
                                                                                          "=",
@@ -99,7 +99,7 @@ namespace Intel.PowerShell.Network.Team
 
                                                                           new String[] { Team.CimInstanceProperties["Name"].Value.ToString(),
                                                                                          szInput_DisplayName,
-                                                                                         "3" },
+                                                                                         Constants.HIDDEN_SETTING.ToString() },
 
                                                                           new String[] { "=",
                                                                                          "=",
@@ -115,7 +115,7 @@ namespace Intel.PowerShell.Network.Team
                                                                                    "ExposeLevel" },
 
                                                                           new String[] { Team.CimInstanceProperties["Name"].Value.ToString(),
-                                                                                         "3" },
+                                                                                         Constants.HIDDEN_SETTING.ToString() },
 
                                                                           new String[] { "=",
                                                                                          "!=" },

@@ -159,7 +159,7 @@ namespace Intel.PowerShell.Network.Team {
                         Args.Add(CimMethodParameter.Create("PrimaryAdapter", Primary, CimType.Reference, CimFlags.In));
                         Args.Add(CimMethodParameter.Create("SecondaryAdapter", Secondary, CimType.Reference, CimFlags.In));
 
-                        Args.Add(CimMethodParameter.Create("SetValuesOnNoError", (uint)2, CimFlags.In));
+                        Args.Add(CimMethodParameter.Create("SetValuesOnNoError", Constants.SET_IGNORE_WARNINGS, CimFlags.In));
 
                         ReturnObject = CommonCode.GetStopMessage(IntelNetQueryObject.InvokeMethod(Team, "ValidateAndSetAdapterPriority", Args));
                         if (ReturnObject != null) {

@@ -123,7 +123,7 @@ namespace Intel.PowerShell.Network.Team
                                         new String[] {"ParentId", "RegistryKeyword", "ExposeLevel"},
                                         new String[] {Team.CimInstanceProperties["Name"].Value.ToString(),
                                                         (String)szInput_RegistryKeyword,
-                                                        3.ToString()},
+                                                        Constants.HIDDEN_SETTING.ToString()},
                                         new String[] {"=", "=", "!="},
                                         new String[] {"AND", "AND"}
                                         );
@@ -134,7 +134,7 @@ namespace Intel.PowerShell.Network.Team
                                         new String[] {"ParentId", "DisplayName", "ExposeLevel"},
                                         new String[] {Team.CimInstanceProperties["Name"].Value.ToString(),
                                                         (String)szInput_DisplayName,
-                                                        3.ToString()},
+                                                        Constants.HIDDEN_SETTING.ToString()},
                                         new String[] {"=", "=", "!="},
                                         new String[] {"AND", "AND"}
                                         );
@@ -205,7 +205,7 @@ namespace Intel.PowerShell.Network.Team
                                                                        CimFlags.In));
 
                         MethodParams.Add(CimMethodParameter.Create( "SetValuesOnNoError",
-                                                                      System.UInt32.Parse("2"),
+                                                                      Constants.SET_IGNORE_WARNINGS,
                                                                       CimFlags.In));
 
                         //ValidateValues

@@ -176,7 +176,7 @@ namespace Intel.PowerShell.Network.VLAN
 
             foreach (CimInstance moVlanInstanceSingle in VlanList)
             {
-                string whereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "Caption", "ExposeLevel" }, new string[] { moVlanInstanceSingle.CimInstanceProperties["Name"].Value.ToString(), "*JumboPacket", 3.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                string whereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "Caption", "ExposeLevel" }, new string[] { moVlanInstanceSingle.CimInstanceProperties["Name"].Value.ToString(), "*JumboPacket", Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                 CimInstance moVlanSettingInstance = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_VLANSettingEnum", whereClause));
                 
                 WriteObject(moVlanSettingInstance, true);
@@ -565,7 +565,7 @@ namespace Intel.PowerShell.Network.VLAN
 
                 foreach (CimInstance MoVlanInstance in moVLANList)
                 {
-                    string whereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "Caption", "ExposeLevel" }, new string[] { MoVlanInstance.CimInstanceProperties["Name"].Value.ToString(), "*JumboPacket", 3.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                    string whereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "Caption", "ExposeLevel" }, new string[] { MoVlanInstance.CimInstanceProperties["Name"].Value.ToString(), "*JumboPacket", Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
 
                     CimInstance MoJumboPacketInstance = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_VLANSettingEnum", whereClause));
 
