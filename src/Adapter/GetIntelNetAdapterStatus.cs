@@ -235,8 +235,7 @@ namespace Intel.PowerShell.Network.Adapter
             }
 
             // set Where clause for our Virtualization status query
-			string WhereClause = null;
-            WhereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId" }, new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString() }, new string[] { "=" }, null);
+            string WhereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId" }, new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString() }, new string[] { "=" }, null);
 
             // get all adapter settings of this NIC
             CimInstance[] returnObject = IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", WhereClause, -1);
@@ -254,7 +253,6 @@ namespace Intel.PowerShell.Network.Adapter
                     QueueID = (System.String[])tempInstance.CimInstanceProperties["CurrentValues"].Value; // QueueID
                 }
             }
-            CPUID = new string[0];
             foreach (CimInstance tempInstance in returnObject)
             {
                 if (tempInstance.CimInstanceProperties["Caption"].Value.ToString().Equals("VMQ_CPUID"))
@@ -262,7 +260,6 @@ namespace Intel.PowerShell.Network.Adapter
                     CPUID = (System.String[])tempInstance.CimInstanceProperties["CurrentValues"].Value; // CPUID
                 }
             }            
-            RxPackets = new string[0];
             foreach (CimInstance tempInstance in returnObject)
             {
                 if (tempInstance.CimInstanceProperties["Caption"].Value.ToString().Equals("VMQ_RxPackets"))
@@ -270,7 +267,6 @@ namespace Intel.PowerShell.Network.Adapter
                     RxPackets = (System.String[])tempInstance.CimInstanceProperties["CurrentValues"].Value; // RxPackets
                 }
             }
-            TxPackets = new string[0];
             foreach (CimInstance tempInstance in returnObject)
             {
                 if (tempInstance.CimInstanceProperties["Caption"].Value.ToString().Equals("VMQ_TxPackets"))

@@ -238,7 +238,7 @@ namespace Intel.PowerShell.Network.Adapter
                     {
                         if (setting.CimInstanceProperties["DetailId"].Value.ToString().Equals(Constants.DMIX_DETAILID_NO_DEFAULT.ToString()))
                         {
-                            WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.GenericQuailifiedErrorID)), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, szCurrentSetting));
+                            WriteError(new ErrorRecord(new Exception(OutputMessages.GenericQuailifiedErrorID), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, szCurrentSetting));
                         }
                         else
                         {
@@ -415,8 +415,7 @@ namespace Intel.PowerShell.Network.Adapter
 
             foreach (CimInstance adapter in AdapterList)
             {
-                String szWMIQuery = null;
-                szWMIQuery = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "ExposeLevel" },
+                String szWMIQuery = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "ExposeLevel" },
                                                                 new string[] { adapter.CimInstanceProperties["DeviceID"].Value.ToString(), Constants.HIDDEN_SETTING.ToString() },
                                                                 new string[] { "=", "!=" },
                                                                 new string[] { "AND" });

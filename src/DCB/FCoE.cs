@@ -108,7 +108,7 @@ namespace Intel.PowerShell.Network.DCB
 
             object NullParameter = true;
 
-            if (!((bool)bInput_Generate))
+            if (!bInput_Generate)
             {
                 NullParameter = null;
             }

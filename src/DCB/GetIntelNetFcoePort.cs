@@ -117,8 +117,7 @@ namespace Intel.PowerShell.Network.DCB
                             }
                             else if (Fabric.CimInstanceProperties["DeviceID"].Value.ToString().Equals(Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), StringComparison.OrdinalIgnoreCase))
                             {
-                                CimInstance[] PortsFilteredByFCoE = { };
-                                PortsFilteredByFCoE = CommonCode.GetObjectsByPropertyNameAndValue(Output.ToArray(), "FabricName", Fabric.CimInstanceProperties["FabricName"].Value.ToString());
+                                CimInstance[] PortsFilteredByFCoE = CommonCode.GetObjectsByPropertyNameAndValue(Output.ToArray(), "FabricName", Fabric.CimInstanceProperties["FabricName"].Value.ToString());
                                 List<CimInstance> FilterResults = new List<CimInstance>();
                                 foreach (CimInstance FilteredPort in PortsFilteredByFCoE)
                                 {

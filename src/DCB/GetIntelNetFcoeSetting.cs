@@ -86,11 +86,11 @@ namespace Intel.PowerShell.Network.DCB {
                 }
                 string szWQLString;
                 if (szInput_RegistryKeyword != null) {
-                    szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "RegistryKeyword", "ExposeLevel" }, new string[] { ((System.String)moAdapter.CimInstanceProperties["DeviceID"].Value).ToString(), szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                    szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "RegistryKeyword", "ExposeLevel" }, new string[] { moAdapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                 } else if (szInput_DisplayName != null) {
-                    szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "DisplayName", "ExposeLevel" }, new string[] { ((System.String)moAdapter.CimInstanceProperties["DeviceID"].Value).ToString(), szInput_DisplayName, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                    szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "DisplayName", "ExposeLevel" }, new string[] { moAdapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_DisplayName, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                 } else {
-                    szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "ExposeLevel" }, new string[] { ((System.String)moAdapter.CimInstanceProperties["DeviceID"].Value).ToString(), Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "!=" }, new string[] { "AND" });
+                    szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "ExposeLevel" }, new string[] { moAdapter.CimInstanceProperties["DeviceID"].Value.ToString(), Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "!=" }, new string[] { "AND" });
                 }
                 CimInstance[] DcbSettingObj = IntelNetQueryObject.WQLSelectQuery("IANet_FCoESetting", szWQLString);
                 //Output

@@ -120,15 +120,15 @@ namespace Intel.PowerShell.Network.DCB {
                     }
                     string szWQLString;
                     if (szInput_RegistryKeyword != null) {
-                        szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "RegistryKeyword", "ExposeLevel" }, new string[] { ((System.String)moAdapter.CimInstanceProperties["DeviceID"].Value).ToString(), szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                        szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "RegistryKeyword", "ExposeLevel" }, new string[] { moAdapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                     } else {
-                        szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "DisplayName", "ExposeLevel" }, new string[] { ((System.String)moAdapter.CimInstanceProperties["DeviceID"].Value).ToString(), szInput_DisplayName, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                        szWQLString = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentID", "DisplayName", "ExposeLevel" }, new string[] { moAdapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_DisplayName, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                     }
                     CimInstance SettingObj = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_FCoESetting", szWQLString));
                     if (SettingObj != null) {
                         SettingArray.Add(SettingObj);
                     } else {
-                        WriteError(new ErrorRecord(new System.Exception(string.Format(OutputMessages.FailedToSetSetting, szCurrentSetting, ((System.String)moAdapter.CimInstanceProperties["Name"].Value).ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, szCurrentSetting));
+                        WriteError(new ErrorRecord(new System.Exception(string.Format(OutputMessages.FailedToSetSetting, szCurrentSetting, moAdapter.CimInstanceProperties["Name"].Value.ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, szCurrentSetting));
                     }
                 }
             } else { // Make sure they are what we are looking for
@@ -171,13 +171,13 @@ namespace Intel.PowerShell.Network.DCB {
                         IntelNetQueryObject.InvokeMethod(theSetting, "SetDefault", null);
                     }
                     if (ReturnObject != null) {
-                        WriteError(new ErrorRecord(new System.Exception(((System.String)ReturnObject.CimInstanceProperties["MessageText"].Value).ToString()), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, szCurrentSetting));
+                        WriteError(new ErrorRecord(new System.Exception(ReturnObject.CimInstanceProperties["MessageText"].Value.ToString()), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, szCurrentSetting));
                     } else {
                         ModifiedSettingList.Add(theSetting);
                     }
                 }
                 catch {
-                    WriteError(new ErrorRecord(new System.Exception(string.Format(OutputMessages.FailedToSetSetting, szCurrentSetting, ((System.String)theSetting.CimInstanceProperties["Name"].Value).ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, szCurrentSetting));
+                    WriteError(new ErrorRecord(new System.Exception(string.Format(OutputMessages.FailedToSetSetting, szCurrentSetting, theSetting.CimInstanceProperties["Name"].Value.ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, szCurrentSetting));
                 }
                 finally {
                     IntelNetQueryObject.CleanUp();

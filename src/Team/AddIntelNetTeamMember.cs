@@ -70,9 +70,7 @@ namespace Intel.PowerShell.Network.Team
         protected override void ProcessRecord()
         {
             SetCommonVariablesAndCheckForConflicts();
-            String szWQLWhere;
-
-            szWQLWhere = IntelNetQueryObject.WQLWhereFormat(new String[]{"TeamName"},new String[] {szInput_TeamName},new String[] {"="});
+            String szWQLWhere = IntelNetQueryObject.WQLWhereFormat(new String[]{"TeamName"},new String[] {szInput_TeamName},new String[] {"="});
 
             TeamDevice = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_TeamofAdapters", szWQLWhere));
 

@@ -48,10 +48,9 @@ namespace Intel.PowerShell.Network.Team
         }
         protected override void ProcessRecord()
         {
-            List<CimInstance> TeamList = new List<CimInstance>();
             CheckForConflictingParameters();
             
-            TeamList = IntelNetQueryObject.GetTeamObjects(this, true, szInput_TeamName, null, Input_Adapters);
+            List<CimInstance> TeamList = IntelNetQueryObject.GetTeamObjects(this, true, szInput_TeamName, null, Input_Adapters);
 
             CimInstance[] TempArray = CommonCode.Sort(TeamList.ToArray(), "TeamName");
             WriteObject(TempArray, true);

@@ -88,9 +88,7 @@ namespace Intel.PowerShell.Network.Team
         }
         protected override void ProcessRecord()
         {
-            List<CimInstance> TeamMemberList = new List<CimInstance>();
-
-            TeamMemberList = IntelNetQueryObject.GetAdapterObjects(this, false, szInput_TeamMemberNames, Input_TeamMembers);
+            List<CimInstance> TeamMemberList = IntelNetQueryObject.GetAdapterObjects(this, false, szInput_TeamMemberNames, Input_TeamMembers);
             
             // Check that we have the number of members desired
             if ((szInput_TeamMemberNames != null && TeamMemberList.Count != szInput_TeamMemberNames.Length)
@@ -107,10 +105,8 @@ namespace Intel.PowerShell.Network.Team
                 MethodParams.Add(CimMethodParameter.Create("NewAdapters", TeamMemberList.ToArray(), CimType.ReferenceArray, CimFlags.In));
                 MethodParams.Add(CimMethodParameter.Create("NewTeamMode", szInput_TeamMode, CimFlags.In));
                 
-                CimMethodResult OutParms = null;
-
                 // Check for ValidateNewTeamMembersEx error
-                OutParms = IntelNetQueryObject.InvokeMethod("IANet_TeamOfAdapters", "ValidateNewTeamMembersEx", MethodParams);
+                CimMethodResult OutParms = IntelNetQueryObject.InvokeMethod("IANet_TeamOfAdapters", "ValidateNewTeamMembersEx", MethodParams);
                 ThirdPartyError = CommonCode.GetStopMessage(OutParms);
                 if (ThirdPartyError != null)
                     throw new Exception("");

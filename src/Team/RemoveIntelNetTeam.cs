@@ -67,7 +67,7 @@ namespace Intel.PowerShell.Network.Team
                 }
                 catch
                 {
-                    WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.FailedToRemoveTeam)),
+                    WriteError(new ErrorRecord(new Exception(OutputMessages.FailedToRemoveTeam),
                                OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, TeamList));
 
                 }

@@ -173,9 +173,9 @@ namespace Intel.PowerShell.Network.Team {
                 }
                 catch {
                     if (ReturnObject != null) {
-                        WriteError(new ErrorRecord(new System.Exception(ReturnObject.CimInstanceProperties["MessageText"].Value.ToString()), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, (object)Team));
+                        WriteError(new ErrorRecord(new System.Exception(ReturnObject.CimInstanceProperties["MessageText"].Value.ToString()), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, Team));
                     } else {
-                        WriteError(new ErrorRecord(new System.Exception(OutputMessages.FailedToModifyTeam), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, (object)Team));
+                        WriteError(new ErrorRecord(new System.Exception(OutputMessages.FailedToModifyTeam), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, Team));
                     }
                 }
                 finally {

@@ -122,7 +122,7 @@ namespace Intel.PowerShell.Network.Team
                         szWQLQuery = IntelNetQueryObject.WQLWhereFormat(
                                         new String[] {"ParentId", "RegistryKeyword", "ExposeLevel"},
                                         new String[] {Team.CimInstanceProperties["Name"].Value.ToString(),
-                                                        (String)szInput_RegistryKeyword,
+                                                        szInput_RegistryKeyword,
                                                         Constants.HIDDEN_SETTING.ToString()},
                                         new String[] {"=", "=", "!="},
                                         new String[] {"AND", "AND"}
@@ -133,7 +133,7 @@ namespace Intel.PowerShell.Network.Team
                         szWQLQuery = IntelNetQueryObject.WQLWhereFormat(
                                         new String[] {"ParentId", "DisplayName", "ExposeLevel"},
                                         new String[] {Team.CimInstanceProperties["Name"].Value.ToString(),
-                                                        (String)szInput_DisplayName,
+                                                        szInput_DisplayName,
                                                         Constants.HIDDEN_SETTING.ToString()},
                                         new String[] {"=", "=", "!="},
                                         new String[] {"AND", "AND"}
@@ -173,7 +173,7 @@ namespace Intel.PowerShell.Network.Team
                 CimInstance StopMessage = null;
                 try
                 {
-                    if(((bool)bInput_Reset) != true)
+                    if(bInput_Reset != true)
                     {
                         String szValueName = "CurrentValue";
 
@@ -274,7 +274,7 @@ namespace Intel.PowerShell.Network.Team
 
             //If any parameter is specified then the others can not be
             Object bReset = true;
-            if((bool)bInput_Reset != true)
+            if(bInput_Reset != true)
             {
                 bReset = null;
             }

@@ -448,7 +448,7 @@ namespace Intel.PowerShell.Network.VLAN
 
                 try
                 {
-                    if (false == (bool)bInput_Reset)
+                    if (false == bInput_Reset)
                     {
                         string whereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "Name" }, new string[] { VlanJumboPacketInstanceSingle.CimInstanceProperties["ParentID"].Value.ToString() }, new string[] { "=" }, null);
                         CimInstance moVlanInstance = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_VLAN", whereClause));
@@ -535,7 +535,7 @@ namespace Intel.PowerShell.Network.VLAN
 
             bool? Reset = true ;
 
-            if(false == (bool)bInput_Reset)
+            if(false == bInput_Reset)
             {
                 Reset = null;
             }
@@ -560,8 +560,7 @@ namespace Intel.PowerShell.Network.VLAN
             // If the cmdlet is NOT being used in the Setting parameter set, use the built-in functionality in GetIntelVlanJumboPacket to obtain the setting instances.
             if (null != szInput_ParentName || null != moInput_Parent)
             {
-                List<CimInstance> moVLANList = new List<CimInstance>();
-                moVLANList = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);
+                List<CimInstance> moVLANList = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);
 
                 foreach (CimInstance MoVlanInstance in moVLANList)
                 {
