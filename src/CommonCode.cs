@@ -410,7 +410,7 @@ namespace Intel.PowerShell.Network
 
     public class IntelNetWMILockObject
     {
-        uint IntelNetLockObject;
+        uint ClientSetHandle;
         CimInstance IntelNetService;
 
         public IntelNetWMILockObject()
@@ -421,13 +421,13 @@ namespace Intel.PowerShell.Network
         {
             IntelNetService = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_NetService"));
             CimMethodResult MethodResult = IntelNetQueryObject.Session.InvokeMethod(IntelNetService, "beginApply", null);
-            IntelNetLockObject = Convert.ToUInt32(MethodResult.OutParameters["ClientSetHandle"].Value.ToString().Trim());
+            ClientSetHandle = Convert.ToUInt32(MethodResult.OutParameters["ClientSetHandle"].Value.ToString().Trim());
         }
 
         public void RemoveLock(IntelNetWMIQuery IntelNetQueryObject)
         {
             CimMethodParametersCollection TempMethodParameters = new CimMethodParametersCollection();
-            TempMethodParameters.Add(CimMethodParameter.Create("ClientSetHandle", IntelNetLockObject, CimFlags.In));
+            TempMethodParameters.Add(CimMethodParameter.Create("ClientSetHandle", ClientSetHandle, CimFlags.In));
             IntelNetQueryObject.InvokeMethod(IntelNetService, "Apply", TempMethodParameters);
         }
 
@@ -435,7 +435,7 @@ namespace Intel.PowerShell.Network
         {
             Microsoft.Management.Infrastructure.Options.CimOperationOptions putOptions =
                 new Microsoft.Management.Infrastructure.Options.CimOperationOptions();
-            putOptions.SetCustomOption("ClientSetId", IntelNetLockObject, false);
+            putOptions.SetCustomOption("ClientSetId", ClientSetHandle, false);
             return putOptions;
         }
 
@@ -443,7 +443,7 @@ namespace Intel.PowerShell.Network
         {
             Microsoft.Management.Infrastructure.Options.CimOperationOptions DeleteOptions =
                 new Microsoft.Management.Infrastructure.Options.CimOperationOptions();
-            DeleteOptions.SetCustomOption("ClientSetId", IntelNetLockObject, false);
+            DeleteOptions.SetCustomOption("ClientSetId", ClientSetHandle, false);
             return DeleteOptions;
         }
 
@@ -451,7 +451,7 @@ namespace Intel.PowerShell.Network
         {
             Microsoft.Management.Infrastructure.Options.CimOperationOptions InvokeMethodOptions =
                 new Microsoft.Management.Infrastructure.Options.CimOperationOptions();
-            InvokeMethodOptions.SetCustomOption("ClientSetId", IntelNetLockObject, false);
+            InvokeMethodOptions.SetCustomOption("ClientSetId", ClientSetHandle, false);
             if (context != -1)
             {
                 InvokeMethodOptions.SetCustomOption("GET_EXT_CLIENT_REQUEST", true, false);
@@ -466,7 +466,7 @@ namespace Intel.PowerShell.Network
             Microsoft.Management.Infrastructure.Options.CimOperationOptions EnumerationOptions =
                 new Microsoft.Management.Infrastructure.Options.CimOperationOptions();
             if (bLocked)
-                EnumerationOptions.SetCustomOption("ClientSetId", IntelNetLockObject, false);
+                EnumerationOptions.SetCustomOption("ClientSetId", ClientSetHandle, false);
             EnumerationOptions.SetCustomOption("GET_EXTENSIONS", true, false);
             EnumerationOptions.SetCustomOption("IANet_PartialData", context, false);
             return EnumerationOptions;
@@ -477,7 +477,7 @@ namespace Intel.PowerShell.Network
             Microsoft.Management.Infrastructure.Options.CimOperationOptions GetOptions =
                 new Microsoft.Management.Infrastructure.Options.CimOperationOptions();
 
-            GetOptions.SetCustomOption("ClientSetId", IntelNetLockObject, false);
+            GetOptions.SetCustomOption("ClientSetId", ClientSetHandle, false);
 
             return GetOptions;
         }

@@ -279,22 +279,22 @@ namespace Intel.PowerShell.Network.Adapter
             {
                 for (int i = 0; i < QueueID.Length; i++)
                 {
-                    VirtualizationStats VSTATS1  = new VirtualizationStats();
-                    VSTATS1.AdapterName = Adapter.CimInstanceProperties["Name"].Value; 
-                    VSTATS1.VportID = QueueID[i];
-                    if (VSTATS1.VportID.Equals("0"))
+                    VirtualizationStats VmqStats  = new VirtualizationStats();
+                    VmqStats.AdapterName = Adapter.CimInstanceProperties["Name"].Value; 
+                    VmqStats.VportID = QueueID[i];
+                    if (VmqStats.VportID.Equals("0"))
                     {
-                        VSTATS1.Type = OutputMessages.Default;
+                        VmqStats.Type = OutputMessages.Default;
                     }
                     else
                     {
-                        VSTATS1.Type = "VMQ";
+                        VmqStats.Type = "VMQ";
                     }
-                    VSTATS1.CPUID = CPUID[i];
-                    VSTATS1.RxPackets = RxPackets[i];
-                    VSTATS1.TxPackets = TxPackets[i];
+                    VmqStats.CPUID = CPUID[i];
+                    VmqStats.RxPackets = RxPackets[i];
+                    VmqStats.TxPackets = TxPackets[i];
 
-                    WriteObject(VSTATS1, true);
+                    WriteObject(VmqStats, true);
                 }
             }
 
@@ -330,22 +330,22 @@ namespace Intel.PowerShell.Network.Adapter
             {
                 for (int i = 1; i < VfIndex.Length; i++)
                 {
-                    VirtualizationStats VSTATS2 = new VirtualizationStats();
-                    VSTATS2.AdapterName = Adapter.CimInstanceProperties["Name"].Value;
-                    VSTATS2.VportID = VfIndex[i];
-                    if (VSTATS2.VportID.Equals("0"))
+                    VirtualizationStats SriovStats = new VirtualizationStats();
+                    SriovStats.AdapterName = Adapter.CimInstanceProperties["Name"].Value;
+                    SriovStats.VportID = VfIndex[i];
+                    if (SriovStats.VportID.Equals("0"))
                     {
-                        VSTATS2.Type =  OutputMessages.Default;
+                        SriovStats.Type =  OutputMessages.Default;
                     }
                     else
                     {
-                        VSTATS2.Type = "SR-IOV";
+                        SriovStats.Type = "SR-IOV";
                     }
-                    VSTATS2.CPUID = "VCPU";
-                    VSTATS2.RxPackets = RxPackets[i];
-                    VSTATS2.TxPackets = TxPackets[i];
+                    SriovStats.CPUID = "VCPU";
+                    SriovStats.RxPackets = RxPackets[i];
+                    SriovStats.TxPackets = TxPackets[i];
 
-                    WriteObject(VSTATS2, true);
+                    WriteObject(SriovStats, true);
                 }
             }
         }

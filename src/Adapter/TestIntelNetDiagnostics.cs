@@ -83,17 +83,17 @@ namespace Intel.PowerShell.Network.Adapter
                 CimInstance[] ciDiagTests = IntelNetQueryObject.AssociationQuery(ciAdapter, "IANET_DIAGTEST");
 
                 //Choose the Diagnostic based on the user input
-                List<CimInstance> funcToRun = new List<CimInstance>();
+                List<CimInstance> testsToRun = new List<CimInstance>();
 
                 foreach (CimInstance ciDiagTest in ciDiagTests)
                 {
                     if ((ciDiagTest.CimInstanceProperties["TestCategoryId"].Value.ToString().Equals(iTest.ToString()) == true) || szInput_Test.Equals("All", StringComparison.OrdinalIgnoreCase))
                     {
-                        funcToRun.Add(ciDiagTest);
+                        testsToRun.Add(ciDiagTest);
                     }
                 }
 
-                if (funcToRun.Count == 0)
+                if (testsToRun.Count == 0)
                 {
                     WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.CannotRunTest, ciAdapter.CimInstanceProperties["Name"].Value)),
                         OutputMessages.GenericQuailifiedErrorID,
@@ -104,16 +104,16 @@ namespace Intel.PowerShell.Network.Adapter
                 try
                 {
 
-                    foreach (CimInstance ciInstance1 in funcToRun)
+                    foreach (CimInstance ciTestToRun in testsToRun)
                     {
                         CimMethodParametersCollection method_params = new CimMethodParametersCollection();
                         method_params.Add(CimMethodParameter.Create("SystemElement", ciAdapter, CimType.Reference, CimFlags.In));
 
-                        IntelNetQueryObject.InvokeMethod(ciInstance1, "RunTest", method_params);
+                        IntelNetQueryObject.InvokeMethod(ciTestToRun, "RunTest", method_params);
 
                         //Format the Diagnostic name to avoid encoding chars in the query
                         String szWQLWhere = IntelNetQueryObject.WQLWhereFormat(new string[] { "DiagnosticName" },
-                            new string[] { ciInstance1.CimInstanceProperties["Name"].Value.ToString() },
+                            new string[] { ciTestToRun.CimInstanceProperties["Name"].Value.ToString() },
                             new string[] { "=" });
 
                         CimInstance[] ciInstanceTest = IntelNetQueryObject.WQLSelectQuery("IANET_DIAGRESULT", szWQLWhere);

@@ -117,9 +117,9 @@ namespace Intel.PowerShell.Network.DCB
                             }
                             else if (Fabric.CimInstanceProperties["DeviceID"].Value.ToString().Equals(Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), StringComparison.OrdinalIgnoreCase))
                             {
-                                CimInstance[] PortsFilteredByFCoE = CommonCode.GetObjectsByPropertyNameAndValue(Output.ToArray(), "FabricName", Fabric.CimInstanceProperties["FabricName"].Value.ToString());
+                                CimInstance[] PortsFilteredByFabric = CommonCode.GetObjectsByPropertyNameAndValue(Output.ToArray(), "FabricName", Fabric.CimInstanceProperties["FabricName"].Value.ToString());
                                 List<CimInstance> FilterResults = new List<CimInstance>();
-                                foreach (CimInstance FilteredPort in PortsFilteredByFCoE)
+                                foreach (CimInstance FilteredPort in PortsFilteredByFabric)
                                 {
                                     if (!PortsWithFabricFilter.Contains(FilteredPort))
                                     {

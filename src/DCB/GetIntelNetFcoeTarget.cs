@@ -107,7 +107,7 @@ namespace Intel.PowerShell.Network.DCB
                     Output.AddRange(IntelNetQueryObject.WQLSelectQuery("IANet_FCoETarget", IntelNetQueryObject.WQLWhereFormat(WhereClause), -1));
                     if (Input_Port != null)
                     {
-                        List<CimInstance> PortsWithFabricFilter = new List<CimInstance>();
+                        List<CimInstance> TargetsWithPortFilter = new List<CimInstance>();
                         foreach (CimInstance Port in Input_Port)
                         {
                             if (!CommonCode.ValidateClass(Port, "IANet_FCoEPort"))
@@ -129,18 +129,18 @@ namespace Intel.PowerShell.Network.DCB
                                 List<CimInstance> FilterResults = new List<CimInstance>();
                                 foreach (CimInstance T in TargetsFilteredByPort)
                                 {
-                                    if (!PortsWithFabricFilter.Contains(T))
+                                    if (!TargetsWithPortFilter.Contains(T))
                                     {
                                         FilterResults.Add(T);
                                     }
                                 }
                                 if (TargetsFilteredByPort.Count != 0)
                                 {
-                                    PortsWithFabricFilter.AddRange(FilterResults);
+                                    TargetsWithPortFilter.AddRange(FilterResults);
                                 }
                             }
                         }
-                        Output = PortsWithFabricFilter;
+                        Output = TargetsWithPortFilter;
                     }
 
 

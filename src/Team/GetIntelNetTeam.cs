@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
 
-// add required for using Intel.Windows namespace
-// add required for using Microsoft.ANS namespace
 using Microsoft.Management.Infrastructure;
 using Intel.PowerShell.Network;
 
@@ -18,7 +16,7 @@ namespace Intel.PowerShell.Network.Team
         #endregion
         #region Input_Parameters
         // Parameters
-        private CimInstance     Input_Adapters;
+        private CimInstance     Input_MemberOfTheTeam;
         private String[]        szInput_TeamName;
         #endregion
 
@@ -27,8 +25,8 @@ namespace Intel.PowerShell.Network.Team
         [ValidateNotNullOrEmpty]
         public CimInstance MemberOfTheTeam
         {
-            get { return Input_Adapters; }
-            set { Input_Adapters = value; }
+            get { return Input_MemberOfTheTeam; }
+            set { Input_MemberOfTheTeam = value; }
         }
         [Parameter(Mandatory = false)]
         [ValidateNotNullOrEmpty]
@@ -50,7 +48,7 @@ namespace Intel.PowerShell.Network.Team
         {
             CheckForConflictingParameters();
             
-            List<CimInstance> TeamList = IntelNetQueryObject.GetTeamObjects(this, true, szInput_TeamName, null, Input_Adapters);
+            List<CimInstance> TeamList = IntelNetQueryObject.GetTeamObjects(this, true, szInput_TeamName, null, Input_MemberOfTheTeam);
 
             CimInstance[] TempArray = CommonCode.Sort(TeamList.ToArray(), "TeamName");
             WriteObject(TempArray, true);
@@ -61,7 +59,7 @@ namespace Intel.PowerShell.Network.Team
         protected void CheckForConflictingParameters()
         {
             // Will return false if more than one is specified.
-            if (!CommonCode.MutuallyExclusive(false, new Object[] { szInput_TeamName, Input_Adapters }))
+            if (!CommonCode.MutuallyExclusive(false, new Object[] { szInput_TeamName, Input_MemberOfTheTeam }))
                 throw new Exception(OutputMessages.InvalidParameterSet);
 
         }

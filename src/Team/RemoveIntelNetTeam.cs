@@ -4,8 +4,6 @@ using System.Linq;
 using System.Management.Automation;
 using System.Management;
 
-// add required for using Intel.Windows namespace
-// add required for using Microsoft.ANS namespace
 using Microsoft.Management.Infrastructure;
 using Intel.PowerShell.Network;
 

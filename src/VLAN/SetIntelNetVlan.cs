@@ -5,8 +5,6 @@ using System.Linq;
 using System.Management.Automation;
 
 
-// add required for using Intel.Windows namespace
-// add required for using Microsoft.ANS namespace
 using Microsoft.Management.Infrastructure;
 using Intel.PowerShell.Network;
 
