@@ -365,6 +365,7 @@ namespace Intel.PowerShell.Network
                         OutputMessages.GenericQuailifiedErrorID,
                         ErrorCategory.InvalidArgument,
                         MemeberAdapter));
+                    return Teams;
                 }
                 CimInstance[] MemberRefObj = ReferencesQuery(MemeberAdapter, "IANet_TeamedMemberAdapter");
 

@@ -45,7 +45,7 @@ namespace ObvaLin.Stubs
             Declare(IntelNcs2, "IANet_EthernetAdapter : CIM_EthernetPort", "DeviceID key, Name, Caption");
             Declare(IntelNcs2, "IANet_PhysicalEthernetAdapter : IANet_EthernetAdapter",
                 "OriginalDisplayName, AdapterStatus UInt32, Capabilities UInt16Array, PortNumber UInt16, PartitionNumber UInt16, Speed UInt64, SpeedString, " +
-                "MediaType UInt16, MediaTypeString, DeviceStatus UInt16, DeviceStatusString, Temperature UInt16, TemperatureString, EEE UInt16",
+                "MediaType UInt16, MediaTypeString, DeviceStatus UInt16, DeviceStatusString, Temperature UInt16, TemperatureString, EEE UInt16, EEEString",
                 "IdentifyAdapter(nSeconds UInt16)", "ValidateCreateVLAN(VLANNumbers, Name)",
                 "ValidateSettingOnNewTeamEx(Adapters ReferenceArray, PerformanceProfile SInt32)");
             Declare(IntelNcs2, "IANet_AdapterSetting : IANet_Setting", "",
@@ -106,7 +106,8 @@ namespace ObvaLin.Stubs
                 "AdapterStatus", 0u, "Capabilities", capabilities, "PortNumber", portNumber, "PartitionNumber", partition,
                 "Speed", gbps * 1000000000, "SpeedString", gbps == 0 ? "Not available" : gbps + " Gbps/Full Duplex",
                 "MediaType", bCopper ? 1 : 2, "MediaTypeString", bCopper ? "Copper" : "Fiber",
-                "DeviceStatus", 1, "DeviceStatusString", "The device is working properly.", "Temperature", 1, "TemperatureString", "Normal", "EEE", bCopper ? 2 : 0);
+                "DeviceStatus", 1, "DeviceStatusString", "The device is working properly.", "Temperature", 1, "TemperatureString", "Normal", "EEE", bCopper ? 2 : 0,
+                "EEEString", bCopper ? "Enabled" : "Not Supported");
 
             string setting = "IANet_AdapterSetting";
             NewSetting(setting + "Enum", deviceId, "*JumboPacket", "Jumbo Packet", "1514=Disabled,4088=4088 Bytes,9014=9014 Bytes", "1514");

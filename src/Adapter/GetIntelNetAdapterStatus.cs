@@ -150,6 +150,7 @@ namespace Intel.PowerShell.Network.Adapter
             AS.Temperature = Adapter.CimInstanceProperties["Temperature"].Value;
             AS.TemperatureString = Adapter.CimInstanceProperties["Temperaturestring"].Value;
             AS.EEE = Adapter.CimInstanceProperties["EEE"].Value;
+            AS.EEEString = Adapter.CimInstanceProperties["EEEString"].Value;
 
             WriteObject(AS, true);
         } // End of AdapterStatus()

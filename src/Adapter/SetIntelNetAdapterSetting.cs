@@ -238,7 +238,7 @@ namespace Intel.PowerShell.Network.Adapter
                     {
                         if (setting.CimInstanceProperties["DetailId"].Value.ToString().Equals(Constants.DMIX_DETAILID_NO_DEFAULT.ToString()))
                         {
-                            WriteError(new ErrorRecord(new Exception(OutputMessages.GenericQuailifiedErrorID), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, szCurrentSetting));
+                            throw new Exception("");
                         }
                         else
                         {

@@ -83,7 +83,7 @@ namespace Intel.PowerShell.Network.Team
 
                 if(TeamDevice == null)
                 {
-                    WriteError(new ErrorRecord(new Exception(System.String.Format(OutputMessages.InvalidString, "TeamName")), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, szInput_TeamName));
+                    ThrowTerminatingError(new ErrorRecord(new Exception(System.String.Format(OutputMessages.InvalidString, "TeamName")), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, szInput_TeamName));
                 }
             }
 

@@ -53,8 +53,8 @@ namespace ObvaLin.Tests
             Assert.Equal(new[] { "1025 is not a valid value for Receive Buffers. Possible values: 128 to 4096 in steps of 8." }, Errors);
             Run($"Set-IntelNetAdapterSetting -Name '{X710}' -DisplayName 'Jumbo Packet' -DisplayValue '9000 Bytes'");
             Assert.Equal(new[] { "9000 Bytes is not a valid value for Jumbo Packet. Possible values: Disabled, 4088 Bytes, 9014 Bytes." }, Errors);
-            Run($"Set-IntelNetAdapterSetting -Name '{X710}' -RegistryKeyword '*NumaNodeId' -Reset");
-            Assert.Single(Errors);
+            Assert.Empty(Run($"Set-IntelNetAdapterSetting -Name '{X710}' -RegistryKeyword '*NumaNodeId' -Reset"));
+            Assert.StartsWith("Failed to set the setting *NumaNodeId on ", Assert.Single(Errors));
             Run($"Set-IntelNetAdapterSetting -Name '{X710}' -RegistryKeyword '*ReceiveBuffers' -RegistryValue 1024 -Reset");
             Assert.Contains("cannot be used together", Assert.Single(Errors));
 
@@ -88,8 +88,8 @@ namespace ObvaLin.Tests
         [Fact]
         public void GetIntelNetAdapterStatus_GeneralShowsEachAdapter()
         {
-            Assert.Equal(new[] { X710 + "|10 Gbps/Full Duplex|Fiber", X710_2 + "|10 Gbps/Full Duplex|Fiber", I350 + "|1 Gbps/Full Duplex|Copper", I350_2 + "|Not available|Copper" },
-                Run("Get-IntelNetAdapterStatus -Status General | ForEach-Object { $_.Name, $_.LinkStatus, $_.MediaTypeString -join '|' }"));
+            Assert.Equal(new[] { X710 + "|10 Gbps/Full Duplex|Fiber|Not Supported", X710_2 + "|10 Gbps/Full Duplex|Fiber|Not Supported", I350 + "|1 Gbps/Full Duplex|Copper|Enabled", I350_2 + "|Not available|Copper|Enabled" },
+                Run("Get-IntelNetAdapterStatus -Status General | ForEach-Object { $_.Name, $_.LinkStatus, $_.MediaTypeString, $_.EEEString -join '|' }"));
         }
 
         [Fact]

@@ -17,6 +17,8 @@ namespace ObvaLin.Tests
             Assert.Equal(new[] { "Team1" }, Run($"Get-IntelNetTeam -MemberOfTheTeam (Get-IntelNetAdapter -Name '{I350}') | Value TeamName"));
             Assert.Empty(Run($"Get-IntelNetTeam -MemberOfTheTeam (Get-IntelNetAdapter -Name '{X710_2}')"));
             Assert.Empty(Errors);
+            Assert.Empty(Run("Get-IntelNetTeam -MemberOfTheTeam (Get-IntelNetTeam -TeamName Team1)"));
+            Assert.Equal(new[] { "The object given for the MemberOfTheTeam parameter is not of the right type." }, Errors);
 
             // Without Intel's install key, ANS does not count as installed.
             Stubs::Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Intel").Clear();
@@ -71,6 +73,8 @@ namespace ObvaLin.Tests
             Assert.Equal(new[] { "Team1" }, Run($"Get-IntelNetTeam -MemberOfTheTeam (Get-IntelNetAdapter -Name '{I350_2}') | Value TeamName"));
             Run($"Get-IntelNetAdapter -Name '{X710}' | Add-IntelNetTeamMember -TeamName Team1");
             Assert.Equal(new[] { X710 + " is a member of a team already." }, Errors);
+            Run($"Add-IntelNetTeamMember -TeamName Team9 -Name '{X710_2}'");
+            Assert.Equal(new[] { "The value of the TeamName parameter does not match anything." }, Errors);
 
             Assert.Equal(new[] { "Team1", "Team1" }, Run($"Get-IntelNetAdapter -Name '{I350_2}','{X710}' | Remove-IntelNetTeamMember | Value TeamName"));
             Assert.Empty(Run($"Get-IntelNetTeam -MemberOfTheTeam (Get-IntelNetAdapter -Name '{X710}')"));
