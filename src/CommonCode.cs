@@ -293,10 +293,11 @@ namespace Intel.PowerShell.Network
             {
                 foreach (string key in parentKey.GetSubKeyNames())
                 {                    
-                    retKey = parentKey.OpenSubKey(key, bWritable);
+                    RegistryKey subKey = parentKey.OpenSubKey(key, bWritable);
                     if (key.Equals(Constants.NCS2_MICROSOFT_ISCSI_PARAMETERS, StringComparison.OrdinalIgnoreCase))
-                        return retKey;
-                    retKey = GetIscsiInitiatorKey(retKey, bWritable);
+                        return subKey;
+                    retKey = GetIscsiInitiatorKey(subKey, bWritable);
+                    subKey.Dispose();
                     if (retKey != null)
                     {
                         return retKey;
@@ -313,16 +314,17 @@ namespace Intel.PowerShell.Network
             {
                 foreach (string key in parentKey.GetSubKeyNames())
                 {
-                    retKey = parentKey.OpenSubKey(key);
-                    object result = retKey.GetValue(Constants.NCS2_MICROSOFT_ISCSI_DRIVER_DESC);
+                    RegistryKey subKey = parentKey.OpenSubKey(key);
+                    object result = subKey.GetValue(Constants.NCS2_MICROSOFT_ISCSI_DRIVER_DESC);
                     if (result != null)
                     {
                         if (result.ToString().Equals(Constants.NCS2_MICROSOFT_ISCSI_DRIVER_DESC_VALUE, StringComparison.OrdinalIgnoreCase))
                         {
-                            return retKey;
+                            return subKey;
                         }
                     }
-                    retKey = CheckISCSIInitiator(retKey);
+                    retKey = CheckISCSIInitiator(subKey);
+                    subKey.Dispose();
                     if (retKey != null)
                     {
                         return retKey;

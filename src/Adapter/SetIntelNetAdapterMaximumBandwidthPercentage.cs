@@ -60,13 +60,14 @@ namespace Intel.PowerShell.Network.Adapter
             foreach (CimInstance ciAdapter in AdapterList)
             {
                 CimInstance ciStopMessage = null;
+                CimMethodParametersCollection method_params = null;
 
                 try
                 {
                     CimInstance ciNetSrv = CommonCode.First<CimInstance>(IntelNetQueryObject.WQLSelectQuery("IANet_NetService", null));
 
                     //arguments for GetPartitionsForPort
-                    CimMethodParametersCollection method_params = new CimMethodParametersCollection();
+                    method_params = new CimMethodParametersCollection();
                     method_params.Add(CimMethodParameter.Create("szDeviceID", ciAdapter.CimInstanceProperties["DeviceID"].Value, CimFlags.In));
 
                     CimMethodResult ciMethodInvoke = IntelNetQueryObject.InvokeMethod(ciNetSrv, "GetPartitionsForPort", method_params);
@@ -141,6 +142,10 @@ namespace Intel.PowerShell.Network.Adapter
                 }
                 finally
                 {
+                    if (method_params != null)
+                    {
+                        method_params.Dispose();
+                    }
                     IntelNetQueryObject.CleanUp();
                 }
             } //end foreach AdapterList

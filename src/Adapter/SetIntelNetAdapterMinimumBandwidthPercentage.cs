@@ -134,12 +134,13 @@ namespace Intel.PowerShell.Network.Adapter
             SetCommonVariablesAndCheckForConflicts();
 
             CimInstance ciStopMessage = null;
+            CimMethodParametersCollection method_params = null;
             try
             {
                 CimInstance ciNetSrv = CommonCode.First<CimInstance>(IntelNetQueryObject.WQLSelectQuery("IANet_NetService", null));
 
                 //arguments for GetPartitionsForPort
-                CimMethodParametersCollection method_params = new CimMethodParametersCollection();
+                method_params = new CimMethodParametersCollection();
                 method_params.Add(CimMethodParameter.Create("szDeviceID", ciAdapter.CimInstanceProperties["DeviceID"].Value, CimFlags.In));
 
                 CimMethodResult ciMethodInvoke = IntelNetQueryObject.InvokeMethod(ciNetSrv, "GetPartitionsForPort", method_params);
@@ -258,6 +259,10 @@ namespace Intel.PowerShell.Network.Adapter
             }
             finally
             {
+                if (method_params != null)
+                {
+                    method_params.Dispose();
+                }
                 IntelNetQueryObject.CleanUp();
             }
         }

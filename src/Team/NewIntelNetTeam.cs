@@ -98,10 +98,11 @@ namespace Intel.PowerShell.Network.Team
             }
 
             CimInstance ThirdPartyError = null;
+            CimMethodParametersCollection MethodParams = null;
             try
             {
                 // Create the new teams
-                CimMethodParametersCollection MethodParams = new CimMethodParametersCollection();
+                MethodParams = new CimMethodParametersCollection();
                 MethodParams.Add(CimMethodParameter.Create("NewAdapters", TeamMemberList.ToArray(), CimType.ReferenceArray, CimFlags.In));
                 MethodParams.Add(CimMethodParameter.Create("NewTeamMode", szInput_TeamMode, CimFlags.In));
                 
@@ -190,6 +191,8 @@ namespace Intel.PowerShell.Network.Team
             }
             finally
             {
+                if (MethodParams != null)
+                    MethodParams.Dispose();
                 IntelNetQueryObject.CleanUp();
             }
         }

@@ -324,10 +324,11 @@ namespace Intel.PowerShell.Network.VLAN
                 CimInstance moAdapterObject = null;
                 CimInstance moServiceInstance = null;
                 CimInstance moStopMessage = null;
+                CimMethodParametersCollection methodParameters = null;
 
                 try
                 {
-                    CimMethodParametersCollection methodParameters = new CimMethodParametersCollection();
+                    methodParameters = new CimMethodParametersCollection();
                     methodParameters.Add(CimMethodParameter.Create("VLANNumbers", szVlansOnCmd, Microsoft.Management.Infrastructure.CimFlags.Parameter));
                     methodParameters.Add(CimMethodParameter.Create("Name", "AutoGenerateVlanNames", Microsoft.Management.Infrastructure.CimFlags.Parameter));
 
@@ -397,6 +398,10 @@ namespace Intel.PowerShell.Network.VLAN
                 
                 finally
                 {
+                    if (null != methodParameters)
+                    {
+                        methodParameters.Dispose();
+                    }
                     IntelNetQueryObject.CleanUp();
                 }
             }
